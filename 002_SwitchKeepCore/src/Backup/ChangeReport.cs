@@ -54,7 +54,7 @@ public static class ChangeReport
         {
             var line = diff.Lines[i];
             // Only changes are listed: the report has no context lines.
-            if (line.Kind == SwitchKeep.Core.Devices.DiffKind.Unchanged) continue;
+            if (line.Kind == SwitchKeep.Core.Devices.DiffKind.Same) continue;
             // Masked first, then HTML-encoded, so a config line containing < or & cannot break the
             // markup.
             var text = E(masked[i]);

@@ -1,4 +1,4 @@
-namespace SwitchKeep.Core.Backup;
+namespace SwitchKeep.Core.Scheduling;
 
 /// <summary>
 /// Arithmetic for the agent: a simple daily run, and a weekly one. The clock is always passed in as an argument,

@@ -30,7 +30,9 @@ public sealed class SmtpMailSender : IMailSender
         };
         try
         {
-            await client.SendMailAsync(msg, ct);
+            // net48's SmtpClient takes no token, so the token cancels the send in progress instead.
+            using (ct.Register(client.SendAsyncCancel))
+                await client.SendMailAsync(msg);
         }
         catch (Exception e) when (e is SmtpException or IOException or SocketException or InvalidOperationException)
         {

@@ -399,8 +399,8 @@ public static class CliApp
             return 2;
         }
         var hits = ConfigSearch.Search(new ConfigStore(Paths.ConfigDir), s.Devices,
-            text, o.ContainsKey("regex"), mask: !o.ContainsKey("show-secrets"),
-            progress: msg => ErrorWriter.Value?.WriteLine(msg));
+            text, o.ContainsKey("regex"), maskSecrets: !o.ContainsKey("show-secrets"),
+            notice: msg => ErrorWriter.Value?.WriteLine(msg));
         foreach (var h in hits) output.WriteLine($"{h.Device.DisplayName}:{h.LineNo}: {h.Text}");
         output.WriteLine($"{hits.Count} match(es).");
         return 0;
@@ -440,7 +440,7 @@ public static class CliApp
         if (o.TryGetValue("retention", out var text))
         {
             if (!RetentionPolicy.TryParse(text, out var policy))
-                throw new ArgumentException($"--retention must be all, last:N or days:N with N from 1 to {DeviceConfig.MaxBackupsPerDeviceLimit} (got '{text}').");
+                throw new ArgumentException($"--retention must be all, last:N or days:N with N from 1 to {RetentionPolicy.MaxValue} (got '{text}').");
             // The parsed policy is stored in its own text form, not the text as the user typed it.
             settings.Retention = policy.ToString();
             SettingsStore.Save(settings);
