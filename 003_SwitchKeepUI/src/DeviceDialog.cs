@@ -344,7 +344,7 @@ internal sealed class DeviceDialog : Form
             Device.Port = (int)_port.Value;
             // The checkbox counts only for Cisco; any other brand saves without an enable
             // password.
-            Device.UsesEnablePassword = _useEnable.Checked && Device.Vendor == Vendor.Cisco;
+            Device.UsesEnablePassword = _useEnable.Checked && Device.Vendor == Vendor.CiscoIos;
 
             // A changed host is a different device as far as the host key goes.
             if (_forgetHostKey

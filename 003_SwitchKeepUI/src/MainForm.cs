@@ -12,6 +12,7 @@ using SwitchKeep.Core.Backup;
 using SwitchKeep.Core.Config;
 using SwitchKeep.Core.Devices;
 using SwitchKeep.Core.Licensing;
+using SwitchKeep.Core.Scheduling;
 using SwitchKeep.Core.Updates;
 using WinTimer = System.Windows.Forms.Timer;
 
@@ -638,7 +639,7 @@ internal sealed class MainForm : Form
         {
             // Re-read the file and keep devices another instance added since this one last
             // wrote it, then save the merged result under the same lock.
-            SettingsStore.SaveMerged(_settings, _knownIds, cleared: _clearedKeyIds);
+            SettingsStore.SaveMerged(_settings, _knownIds, clearedKeyIds: _clearedKeyIds);
             // The set is emptied only after SaveMerged returns. If the save throws, the Ids stay
             // queued for the next save.
             _clearedKeyIds.Clear();
@@ -926,11 +927,11 @@ internal sealed class MainForm : Form
 
     private async Task AfterRunAsync(List<BackupOutcome> outcomes, bool scheduled)
     {
-        // Example: 5 outcomes with 2 Success, 1 Failed and 1 NotBacked give "5 device(s): 2
+        // Example: 5 outcomes with 2 Changed, 1 Failed and 1 Skipped give "5 device(s): 2
         // changed, 1 failed, 1 over the plan's limit."
-        var changed = outcomes.Count(o => o.Status == BackupStatus.Success);
+        var changed = outcomes.Count(o => o.Status == BackupStatus.Changed);
         var failed = outcomes.Count(o => o.Status == BackupStatus.Failed);
-        var limited = outcomes.Count(o => o.Status == BackupStatus.NotBacked);
+        var limited = outcomes.Count(o => o.Status == BackupStatus.Skipped);
         var line = $"{outcomes.Count} device(s): {changed} changed, {failed} failed"
             + (limited > 0 ? $", {limited} over the plan's limit" : "") + ".";
         if (limited > 0)
@@ -1292,7 +1293,7 @@ internal sealed class MainForm : Form
         // The search uses the hide setting from the History tab.
         var hitsFound = ConfigSearch.Search(
             _store, _settings.Devices, _query.Text, _regex.Checked,
-            hideSecrets: _hideSecrets.Checked, stop: m => stopped = m);
+            maskSecrets: _hideSecrets.Checked, notice: m => stopped = m);
         foreach (var hit in hitsFound)
         {
             _hits.Items.Add(new ListViewItem([hit.Device.DisplayName, hit.LineNo.ToString(), hit.Text]));
@@ -1316,13 +1317,13 @@ internal sealed class MainForm : Form
         // The combo order at setup (all, last N, days) must match the RetentionMode values and the
         // switch in SaveSettings.
         _retention.SelectedIndex = (int)retention.Mode;
-        if (retention.Mode != RetentionMode.KeepAll)
+        if (retention.Mode != RetentionMode.All)
         {
             // Clamped to the control's 1 to 100000 range, because setting Value outside Minimum
             // and Maximum throws ArgumentOutOfRangeException.
             _retentionN.Value = Math.Clamp(retention.Value, 1, 100000);
         }
-        _retentionN.Enabled = retention.Mode != RetentionMode.KeepAll;
+        _retentionN.Enabled = retention.Mode != RetentionMode.All;
         _at.Text = _settings.BackupAtLocal;
         _scheduled.Checked = _settings.ScheduledBackups;
         _tray.Checked = _settings.Alerts.TrayAlerts;
