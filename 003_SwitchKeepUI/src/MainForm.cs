@@ -1534,6 +1534,10 @@ internal sealed class MainForm : Form
         Show();
         WindowState = FormWindowState.Normal;
         Activate();
+        // Mono drops the column headers of a list refilled while the window was hidden; setting
+        // the view again brings them back.
+        _devices.View = View.List;
+        _devices.View = View.Details;
     }
 
     private void OnFormClosing(object? sender, FormClosingEventArgs e)
