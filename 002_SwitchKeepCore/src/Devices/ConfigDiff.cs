@@ -6,17 +6,19 @@ namespace SwitchKeep.Core.Devices;
 /// Line-by-line comparison of two saved configurations, and the ways it is shown (unified text, masked lines).
 /// </summary>
 /// <remarks>
-/// Configurations run to hundreds of thousands of lines and usually differ in a few, so the common head is
-/// taken off first; what is left is matched on the lines that occur exactly once on both sides, in order
+/// Configurations run to hundreds of thousands of lines and usually differ in a few, so the common head and
+/// tail are taken off first; what is left is matched on the lines that occur exactly once on both sides, in order
 /// (their longest common sequence), and each gap between two such anchors is compared the same way. Gaps
 /// with no such line ("!", "exit", "next" repeated) are small and get an exact comparison, or, when even
-/// they are too large to compare in moments, are shown as removed and added. The common tail is not cut off
-/// blindly: that would pair a section's closing line with the last one of its kind and split the section.
+/// they are too large to compare in moments, are shown as removed and added.
 /// </remarks>
 public static class ConfigDiff
 {
     /// <summary>Above this many cells (old lines times new lines) a gap without anchors is not compared line by line.</summary>
     private const long MaxTableCells = 4_000_000;
+
+    /// <summary>Runs of changes longer than this keep their pairing: looking through them at every kept line would take too long.</summary>
+    private const int MaxRunToPair = 1000;
 
     /// <summary>How many unchanged lines <see cref="ToUnified"/> shows around each change.</summary>
     public const int ContextLines = 3;
@@ -29,16 +31,32 @@ public static class ConfigDiff
         var raw = new List<DiffLine>(Math.Max(a.Length, b.Length));
         Compare(a, 0, a.Length, b, 0, b.Length, raw);
 
-        // Put the removed lines of each run of changes before its added ones.
+        // Each run of changes is written removed lines first. A kept line that also stands among the changes just
+        // before it is paired with that earlier one instead: of two equal closing lines ("next", "!", "exit") the
+        // first closes the section before, and an inserted section then reads from its header to its own closing line.
         var lines = new List<DiffLine>(raw.Count);
-        var added = new List<DiffLine>();
+        List<DiffLine> removed = [], added = [];
         foreach (var line in raw)
         {
-            if (line.Kind == DiffKind.Added) { added.Add(line); continue; }
-            if (line.Kind == DiffKind.Same) { lines.AddRange(added); added.Clear(); }
-            lines.Add(line);
+            if (line.Kind != DiffKind.Same) { (line.Kind == DiffKind.Added ? added : removed).Add(line); continue; }
+            var small = removed.Count + added.Count <= MaxRunToPair;
+            if (small && added.FindIndex(l => l.Text == line.Text) is var j and >= 0)
+            {
+                lines.AddRange(removed); lines.AddRange(added.Take(j)); lines.Add(line);
+                (removed, added) = ([], [.. added.Skip(j + 1), new DiffLine(DiffKind.Added, line.Text)]);
+            }
+            else if (small && removed.FindIndex(l => l.Text == line.Text) is var k and >= 0)
+            {
+                lines.AddRange(removed.Take(k)); lines.AddRange(added); lines.Add(line);
+                (removed, added) = ([.. removed.Skip(k + 1), new DiffLine(DiffKind.Removed, line.Text)], []);
+            }
+            else
+            {
+                lines.AddRange(removed); lines.AddRange(added); lines.Add(line);
+                (removed, added) = ([], []);
+            }
         }
-        lines.AddRange(added);
+        lines.AddRange(removed); lines.AddRange(added);
         return new DiffResult(lines);
     }
 
@@ -46,6 +64,11 @@ public static class ConfigDiff
     {
         for (; a0 < a1 && b0 < b1 && a[a0] == b[b0]; a0++, b0++)
             output.Add(new DiffLine(DiffKind.Same, a[a0]));
+        var tail = 0;
+        while (a1 - tail > a0 && b1 - tail > b0 && a[a1 - 1 - tail] == b[b1 - 1 - tail])
+            tail++;
+        a1 -= tail;
+        b1 -= tail;
 
         if (a0 == a1 || b0 == b1)
             Plain(a, a0, a1, b, b0, b1, output);
@@ -63,6 +86,8 @@ public static class ConfigDiff
             Table(a, a0, a1, b, b0, b1, output);
         else
             Plain(a, a0, a1, b, b0, b1, output);
+        for (var k = 0; k < tail; k++)
+            output.Add(new DiffLine(DiffKind.Same, a[a1 + k]));
     }
 
     /// <summary>Everything removed, then everything added.</summary>
@@ -117,14 +142,12 @@ public static class ConfigDiff
         for (var i = n - 1; i >= 0; i--)
             for (var j = m - 1; j >= 0; j--)
                 len[i, j] = a[a0 + i] == b[b0 + j] ? len[i + 1, j + 1] + 1 : Math.Max(len[i + 1, j], len[i, j + 1]);
-        // On a tie the new line is taken first, so a repeated closing line ("!", "next") pairs with the earliest
-        // one that fits and a changed section stays in one piece.
         int x = 0, y = 0;
         while (x < n || y < m)
         {
             if (x < n && y < m && a[a0 + x] == b[b0 + y])
             { output.Add(new DiffLine(DiffKind.Same, a[a0 + x])); x++; y++; }
-            else if (y == m || (x < n && len[x + 1, y] > len[x, y + 1]))
+            else if (y == m || (x < n && len[x + 1, y] >= len[x, y + 1]))
                 output.Add(new DiffLine(DiffKind.Removed, a[a0 + x++]));
             else
                 output.Add(new DiffLine(DiffKind.Added, b[b0 + y++]));
