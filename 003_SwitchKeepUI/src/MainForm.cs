@@ -1685,7 +1685,7 @@ internal sealed class MainForm : Form
                 };
                 row.Controls.Add(b);
             }
-            if (notice.Kind == UpdateNoticeKind.CurrentBuild)
+            if (notice.Kind == UpdateNoticeKind.NewVersion)
             {
                 if (notice.ReleaseNotesUrl is not null)
                 {
