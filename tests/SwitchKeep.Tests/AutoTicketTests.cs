@@ -59,7 +59,7 @@ public class AutoTicketTests : IDisposable
             var (code, output, _) = Cli("backup --device core-1");
 
             Assert.Equal(3, code);
-            Assert.Matches(@"Failed +Unexpected error: .* \(reported to SOLMEVIO\)\.", output);
+            Assert.Matches(@"(?s)Failed +Unexpected error: .* \(reported to SOLMEVIO\)\.", output);
             Assert.Contains("Backup.Unexpected failed", LogText());
             Assert.Contains(_ticket.Requests, r => r.Body.Contains("SwitchKeep_Cli") && r.Body.Contains("VendorProfile.For"));
         }
