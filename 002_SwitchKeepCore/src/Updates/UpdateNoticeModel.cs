@@ -54,6 +54,10 @@ public sealed class UpdateNoticeModel
         _choices = Load();
     }
 
+    /// <summary>
+    /// The model the window uses. The licensing client tells of no update period (its stand-in never
+    /// holds a licence, and the free edition runs every version), so a newer version counts as covered.
+    /// </summary>
     public static UpdateNoticeModel ForProduct(string version) => new(version, () => null);
 
     private static bool PolicyDisabled =>
