@@ -60,7 +60,7 @@ public sealed class LicenseTests : IDisposable
 
         var first = await FakeDevices.Cli("backup", "--all");
         Assert.Equal(4, first.Code);
-        Assert.Contains("sw4                      Skipped   " + DevicePlan.Problem(3, 4, false), first.Text);
+        Assert.Contains("sw4                      Skipped   The free edition backs up 3 devices", first.Text);
         Change(0, "snmp-server location lab");
         Assert.Equal(4, (await FakeDevices.Cli("backup", "--all")).Code);
 
