@@ -235,6 +235,22 @@ internal sealed class MainForm : Form
         Controls.Add(bottom);
 
         BuildTray();
+        // Mono lays out a list refilled while it was hidden (another tab, or the window in the
+        // tray) without its column headers; setting the view again once it shows brings them back.
+        // It also reports a selection made before the list's handle exists only when the handle is
+        // made, which would wipe the free edition's note, so the handle is made now.
+        _ = _versions.Handle;
+        foreach (var list in new[] { _devices, _versions })
+        {
+            list.VisibleChanged += (_, _) =>
+            {
+                if (list.Visible)
+                {
+                    list.View = View.List;
+                    list.View = View.Details;
+                }
+            };
+        }
         // Ticks arrive on the UI thread once a minute. A tick during a long backup still pulls
         // external changes and license state, then stops at the _running check.
         _schedule.Tick += async (_, _) => await ScheduledTickAsync();
@@ -894,12 +910,13 @@ internal sealed class MainForm : Form
         }
         finally
         {
+            // Refreshed while still running, so the status line keeps the run's summary.
+            RefreshAll();
             _running = false;
             _progress.Visible = false;
             // Cleared after disposal, so Stop after a run does nothing.
             _cts?.Dispose();
             _cts = null;
-            RefreshAll();
         }
     }
 
@@ -1534,10 +1551,6 @@ internal sealed class MainForm : Form
         Show();
         WindowState = FormWindowState.Normal;
         Activate();
-        // Mono drops the column headers of a list refilled while the window was hidden; setting
-        // the view again brings them back.
-        _devices.View = View.List;
-        _devices.View = View.Details;
     }
 
     private void OnFormClosing(object? sender, FormClosingEventArgs e)
