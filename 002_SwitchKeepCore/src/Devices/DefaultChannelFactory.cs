@@ -92,7 +92,7 @@ public sealed class DefaultChannelFactory : IChannelFactory
         SocketException { SocketErrorCode: SocketError.ConnectionRefused }
             => "The connection to " + where + " was refused: nothing answers on that port. Check the address, the port and the protocol.",
         SocketException { SocketErrorCode: SocketError.TimedOut } or SshOperationTimeoutException or TimeoutException
-            => "No answer from " + where + " within " + (int)ConnectTimeout.TotalSeconds + " seconds. Check that the device is on and reachable from this computer.",
+            => "No answer from " + where + " within " + (int)ConnectTimeout.TotalSeconds + " seconds. Check that the device is on, reachable from this computer and speaks the protocol chosen.",
         _ => "Could not connect to " + where + ": " + e.Message,
     }, e);
 }

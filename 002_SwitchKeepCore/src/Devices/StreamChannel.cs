@@ -81,7 +81,7 @@ internal sealed class StreamChannel : IShellChannel
                 _stream.Flush();
             }
         }
-        catch (Exception e) when (e is not OutOfMemoryException)
+        catch (Exception e)
         {
             throw new DeviceException("The connection to " + _where + " was closed while sending to the device.", e);
         }
