@@ -22,10 +22,10 @@ public class DeviceConnectionTests
 
         foreach (var name in new[] { "core", "edge" })
         {
-            var (code, text) = await RunCli("backup", "--device", name);
+            var (code, text) = await FakeDevices.Cli("backup", "--device", name);
             Assert.True(code == 0, text);
             Assert.Contains("First backup saved", text);
-            Assert.Single((await RunCli("versions", "--device", name)).Text.Trim().Split('\n'));
+            Assert.Single((await FakeDevices.Cli("versions", "--device", name)).Text.Trim().Split('\n'));
         }
         var devices = SettingsStore.Load().Devices;
         Assert.NotEmpty(devices.Single(d => d.Name == "core").HostKeySha256);
@@ -37,26 +37,26 @@ public class DeviceConnectionTests
     {
         using var fw = Telnet("fortinet");
         await fw.AddAsync("fw");
-        Assert.Equal(0, (await RunCli("backup", "--all")).Code);
+        Assert.Equal(0, (await FakeDevices.Cli("backup", "--all")).Code);
 
         File.AppendAllText(fw.ConfigFile, "config system dns\nend\n");
-        var (code, text) = await RunCli("backup", "--all");
+        var (code, text) = await FakeDevices.Cli("backup", "--all");
         Assert.Equal(10, code);
         Assert.Contains("Changed", text);
-        Assert.Equal(0, (await RunCli("backup", "--all")).Code);
+        Assert.Equal(0, (await FakeDevices.Cli("backup", "--all")).Code);
     }
 
     [Fact]
     public async Task PinnedHostKeyMustMatch()
     {
         await Ssh().AddAsync("core");
-        Assert.Equal(0, (await RunCli("backup", "--device", "core")).Code);
-        Assert.Equal(0, (await RunCli("backup", "--device", "core")).Code);
+        Assert.Equal(0, (await FakeDevices.Cli("backup", "--device", "core")).Code);
+        Assert.Equal(0, (await FakeDevices.Cli("backup", "--device", "core")).Code);
 
         var settings = SettingsStore.Load();
         settings.Devices[0].HostKeySha256 = "a-key-from-another-device";
         SettingsStore.Save(settings);
-        var (code, text) = await RunCli("backup", "--device", "core");
+        var (code, text) = await FakeDevices.Cli("backup", "--device", "core");
         Assert.Equal(3, code);
         Assert.Contains("host key of 127.0.0.1 port 2222 has changed", text);
         Assert.Contains("Edit device > Forget host key", text);
@@ -67,13 +67,13 @@ public class DeviceConnectionTests
     {
         var ssh = Ssh();
         Environment.SetEnvironmentVariable("WRONG_PASSWORD", "not-" + ssh.Password);
-        await RunCli("add", "--name", "core", "--host", "127.0.0.1", "--port", ssh.Port.ToString(), "--vendor", "cisco",
+        await FakeDevices.Cli("add", "--name", "core", "--host", "127.0.0.1", "--port", ssh.Port.ToString(), "--vendor", "cisco",
             "--user", ssh.User, "--password-env", "WRONG_PASSWORD");
         var gone = Telnet();
         gone.Dispose();
         await gone.AddAsync("gone");
 
-        var (code, text) = await RunCli("backup", "--all");
+        var (code, text) = await FakeDevices.Cli("backup", "--all");
         Assert.Equal(3, code);
         Assert.Contains("The login was refused (wrong user name or password) by 127.0.0.1 port 2222.", text);
         Assert.Contains($"The connection to 127.0.0.1 port {gone.Port} was refused", text);
@@ -85,7 +85,7 @@ public class DeviceConnectionTests
         using var sw = Telnet();
         await sw.AddAsync("early", "--time", "00:00");
         await sw.AddAsync("late", "--time", "23:59");
-        var (code, text) = await RunCli("backup");
+        var (code, text) = await FakeDevices.Cli("backup");
         Assert.Equal(0, code);
         Assert.Contains("No device is due now.", text);
 
@@ -93,8 +93,8 @@ public class DeviceConnectionTests
         var settings = SettingsStore.Load();
         settings.Devices.Single(d => d.Name == "early").LastBackupRunLocal = DateTime.Now.AddDays(-1);
         SettingsStore.Save(settings);
-        Assert.Equal(0, (await RunCli("backup")).Code);
-        var list = (await RunCli("list")).Text.Split('\n');
+        Assert.Equal(0, (await FakeDevices.Cli("backup")).Code);
+        var list = (await FakeDevices.Cli("list")).Text.Split('\n');
         Assert.Contains("First", list.Single(l => l.StartsWith("early")));
         Assert.Contains("never", list.Single(l => l.StartsWith("late")));
     }
@@ -107,9 +107,9 @@ public class DeviceConnectionTests
         await sw.AddAsync("with", "--enable-password-env", "ENABLE_PASSWORD");
         await sw.AddAsync("without");
 
-        var (code, text) = await RunCli("backup", "--device", "with");
+        var (code, text) = await FakeDevices.Cli("backup", "--device", "with");
         Assert.True(code == 0, text);
-        (code, text) = await RunCli("backup", "--device", "without");
+        (code, text) = await FakeDevices.Cli("backup", "--device", "without");
         Assert.Equal(3, code);
         Assert.Contains("The device asks for an enable password but none is stored.", text);
     }

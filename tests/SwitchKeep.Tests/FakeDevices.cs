@@ -8,7 +8,7 @@ namespace SwitchKeep.Tests;
 /// <summary>
 /// The fake network devices of stubs/FakeDevice for tests, and the command line run in this process against
 /// them. Typical use: <c>FakeDevices.FreshData(); using var sw = FakeDevices.Telnet("aruba");
-/// await sw.AddAsync("sw1"); var (code, text) = await FakeDevices.RunCli("backup", "--all");</c>
+/// await sw.AddAsync("sw1"); var (code, text) = await FakeDevices.Cli("backup", "--all");</c>
 /// </summary>
 public static class FakeDevices
 {
@@ -30,7 +30,7 @@ public static class FakeDevices
     }
 
     /// <summary>Runs the command line in this process; returns its exit code and all it printed (output and errors).</summary>
-    public static async Task<(int Code, string Text)> RunCli(params string[] args)
+    public static async Task<(int Code, string Text)> Cli(params string[] args)
     {
         var text = new StringWriter();
         var code = await CliApp.RunAsync(args, text, text);
@@ -123,7 +123,7 @@ public sealed class TestDevice : IDisposable
     public Task<(int Code, string Text)> AddAsync(string name, params string[] more)
     {
         Environment.SetEnvironmentVariable(FakeDevices.PasswordVariable, Password);
-        return FakeDevices.RunCli(["add", "--name", name, "--host", "127.0.0.1", "--port", Port.ToString(), "--vendor", Vendor,
+        return FakeDevices.Cli(["add", "--name", name, "--host", "127.0.0.1", "--port", Port.ToString(), "--vendor", Vendor,
             "--protocol", Protocol, "--user", User, "--password-env", FakeDevices.PasswordVariable, .. more]);
     }
 
