@@ -8,13 +8,9 @@ namespace SwitchKeep.Tests;
 /// <summary>The command line's own jobs, through CliApp.RunAsync as Program runs it, each in a fresh data folder.</summary>
 public sealed class CliTests : IDisposable
 {
-    private readonly string _data = Path.Combine(Path.GetTempPath(), "sk-cli-" + Guid.NewGuid().ToString("N"));
+    private readonly string _data = FakeDevices.FreshData();
 
-    public CliTests()
-    {
-        Environment.SetEnvironmentVariable("SWITCHKEEP_DATA", _data);
-        Environment.SetEnvironmentVariable("SK_TEST_PW", "secret");
-    }
+    public CliTests() => Environment.SetEnvironmentVariable("SK_TEST_PW", "secret");
 
     public void Dispose()
     {
@@ -145,6 +141,7 @@ public sealed class CliTests : IDisposable
     [Fact]
     public async Task ADataFolderThatIsAFileIsSaidPlainly()
     {
+        Directory.Delete(_data);
         File.WriteAllText(_data, "not a folder");
         try
         {
