@@ -955,7 +955,9 @@ internal sealed class MainForm : Form
         {
             line += " " + DevicePlan.Problem(DevicePlan.Current(), _settings.Devices.Count, Paid);
         }
-        SetStatus(line);
+        // Queued behind the run's progress lines, which are BeginInvoked too and may not have been handled
+        // yet, so the summary is the last of them.
+        BeginInvoke(new Action(() => SetStatus(line)));
 
         // Alerts are a licensed feature; a free-edition run still backs up, it just does not alert.
         if (!Paid)
@@ -978,7 +980,8 @@ internal sealed class MainForm : Form
             new PendingAlerts(Paths.PendingAlertsFile));
         if (mailProblem is not null)
         {
-            SetStatus(mailProblem);
+            // Queued too, since a mail that fails at once would otherwise be overwritten by the summary.
+            BeginInvoke(new Action(() => SetStatus(mailProblem)));
         }
     }
 

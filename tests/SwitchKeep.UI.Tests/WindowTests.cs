@@ -75,8 +75,11 @@ public sealed class WindowTests
     [Fact]
     public async Task BackUpAllFillsTheDeviceList()
     {
+        // Two devices, so the run's progress lines can still be queued when it ends.
         using var sw = FakeDevices.Telnet("cisco");
+        using var sw2 = FakeDevices.Telnet("cisco");
         Assert.Equal(0, (await sw.AddAsync("sw1")).Code);
+        Assert.Equal(0, (await sw2.AddAsync("sw2")).Code);
         Show(() => new MainForm(), async form =>
         {
             All(form).OfType<Button>().Single(b => b.Text == "Back up all").PerformClick();
@@ -85,9 +88,14 @@ public sealed class WindowTests
                 Assert.True(waited < 120_000, "The backup did not end.");
                 await Task.Delay(200);
             }
-            var row = Field<ListView>(form, "_devices").Items.Cast<ListViewItem>().Single().SubItems;
+            var rows = Field<ListView>(form, "_devices").Items.Cast<ListViewItem>().ToList();
+            Assert.Equal(2, rows.Count);
+            var row = rows[0].SubItems;
             Assert.Equal(("sw1", "First", "1"), (row[0].Text, row[5].Text, row[7].Text));
             Assert.NotEqual("never", row[6].Text);
+            // The run's queued messages are handled first: the summary must come after every progress line.
+            Application.DoEvents();
+            Assert.Equal("2 device(s): 0 changed, 0 failed.", Field<Label>(form, "_status").Text);
         });
     }
 
