@@ -47,6 +47,40 @@ public class DeviceConnectionTests
     }
 
     [Fact]
+    public async Task AFolderThatRefusesWritesOrAFullDiskFailsOnlyThatDevice()
+    {
+        using var sw1 = Telnet();
+        using var sw2 = Telnet();
+        await sw1.AddAsync("sw1");
+        await sw2.AddAsync("sw2");
+        Assert.Equal(0, (await FakeDevices.Cli("backup", "--all")).Code);
+        var folder = Path.Combine(Paths.ConfigDir, SettingsStore.Load().Devices[0].Id);
+
+        async Task OnlySw1Fails(string change)
+        {
+            File.AppendAllText(sw1.ConfigFile, change);
+            File.AppendAllText(sw2.ConfigFile, "vlan 10\n");
+            // Outside the test's own context, so a save that never ends cannot hold up the time-out.
+            var run = Task.Run(() => FakeDevices.Cli("backup", "--all"));
+            Assert.True(await Task.WhenAny(run, Task.Delay(60_000)) == run, "The backup did not end.");
+            var (code, text) = await run;
+            Assert.True(code == 3, text);
+            Assert.Contains("sw1                      Failed    The backup could not be saved to disk", text);
+            Assert.Contains("sw2                      Changed", text);
+        }
+
+        // Root is refused only by an immutable folder.
+        RunCommand("chattr", "+i " + folder);
+        try { await OnlySw1Fails("vlan 20\n"); }
+        finally { RunCommand("chattr", "-i " + folder); }
+
+        // The disk fills while the new version is being written.
+        RunCommand("mount", "-t tmpfs -o size=16k tmpfs " + folder);
+        try { await OnlySw1Fails(string.Concat(Enumerable.Range(1, 2000).Select(i => $"interface vlan{i}\n description vlan {i}\n"))); }
+        finally { RunCommand("umount", "-l " + folder); }
+    }
+
+    [Fact]
     public async Task PinnedHostKeyMustMatch()
     {
         await Ssh().AddAsync("core");

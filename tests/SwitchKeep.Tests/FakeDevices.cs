@@ -66,6 +66,15 @@ public static class FakeDevices
         return new TestDevice("cisco", "ssh", SshPort, "fakedevice", "fake-device-pw", SshDir + "config.txt", SshDir + "audit.txt", null);
     }
 
+    /// <summary>Runs a system command such as chattr or mount (the tests run as root), failing on a non-zero exit.</summary>
+    public static void RunCommand(string file, string arguments)
+    {
+        using var process = Process.Start(new ProcessStartInfo(file, arguments) { UseShellExecute = false, RedirectStandardError = true })!;
+        var errors = process.StandardError.ReadToEnd();
+        process.WaitForExit();
+        if (process.ExitCode != 0) throw new InvalidOperationException($"{file} {arguments} failed: {errors}");
+    }
+
     private static bool StartSsh()
     {
         try

@@ -163,9 +163,9 @@ public sealed class BackupService
     {
         status.LastResult = BackupStatus.Failed.ToString();
         status.LastError = message;
-        // An IOException while writing the status is swallowed so the original failure message
-        // still reaches the caller.
-        try { _store.SaveStatus(device.Id, status); } catch (IOException) { }
+        // A status write that fails for the same reason (a full disk, a folder that refuses writes) is
+        // swallowed so the original failure message still reaches the caller.
+        try { _store.SaveStatus(device.Id, status); } catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { }
         return new BackupOutcome { Device = device, Status = BackupStatus.Failed, Message = message };
     }
 }

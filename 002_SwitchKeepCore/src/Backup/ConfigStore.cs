@@ -115,18 +115,21 @@ public sealed class ConfigStore
         while (true)
         {
             id = NewId(capturedUtc);
+            var created = false;
             try
             {
                 using var fs = new FileStream(Path.Combine(folder, id + ".cfg"), FileMode.CreateNew, FileAccess.Write, FileShare.None);
+                created = true;
                 // UTF-8 without a byte-order mark, so the file bytes are the same bytes Hash
                 // covers.
                 fs.Write(new UTF8Encoding(false).GetBytes(text));
                 break;
             }
-            catch (IOException) when (File.Exists(Path.Combine(folder, id + ".cfg")))
+            catch (IOException) when (!created && File.Exists(Path.Combine(folder, id + ".cfg")))
             {
-                // An IOException while the file does not exist, such as a full disk, is not caught
-                // and ends the save.
+                // Only a name that was already taken is stepped past. Any other IOException, such
+                // as a full disk while writing the file this Save created, is not caught and ends
+                // the save.
                 capturedUtc = capturedUtc.AddMilliseconds(1); // already taken: a concurrent Save won it
             }
         }
