@@ -201,9 +201,9 @@ internal sealed class DeviceDialog : Form
         // Index 0 is "Every day", so a weekday sits one past its DayOfWeek value (Sunday = 0 is
         // index 1).
         _day.SelectedIndex = Device.BackupDay is { } d2 ? (int)d2 + 1 : 0;
-        // When editing, a passed defaultTime takes precedence over the saved time; for a new
-        // device it is ignored.
-        _time.Text = _existing ? (defaultTime ?? Device.BackupAt ?? "") : (Device.BackupAt ?? "");
+        // When editing, the saved time is shown, and a passed defaultTime only when there is none;
+        // for a new device it is ignored, since an empty box gets the next free slot.
+        _time.Text = _existing ? (Device.BackupAt ?? defaultTime ?? "") : (Device.BackupAt ?? "");
         var schedule = new FlowLayoutPanel { AutoSize = true };
         schedule.Controls.Add(_time);
         schedule.Controls.Add(new Label

@@ -61,8 +61,7 @@ internal sealed class MainForm : Form
     private readonly HashSet<string> _knownIds = [];
     private DateTime _settingsStamp;
     /// <summary>
-    /// Serializes settings saves and merges. PersistSettings is also reached from the thread pool
-    /// through RememberHostKeys.
+    /// Serializes settings saves and merges.
     /// </summary>
     private readonly object _saveLock = new();
     private readonly BackupService _service;
@@ -900,13 +899,35 @@ internal sealed class MainForm : Form
             {
                 SetStatus($"Backed up {++done} of {devices.Count}: {o.Device.DisplayName} - {o.Message}");
             })), _cts.Token, _settings.Devices);
-            // Pin a device's key only after the whole run (the run snapshots devices up front).
-            await Task.Run(() => RememberHostKeys(outcomes));
+            // Pin a device's key only after the whole run (the run snapshots devices up front), on
+            // the UI thread, which is the one that adds, edits and removes devices.
+            string? keyProblem = null;
+            try
+            {
+                RememberHostKeys(outcomes);
+            }
+            catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
+            {
+                // The alerts still go out; the problem is shown after the run's summary.
+                Log.Warning(ex, "Host keys could not be saved");
+                keyProblem = "The new host keys could not be saved: " + ex.Message;
+            }
             await AfterRunAsync(outcomes, scheduled);
+            if (keyProblem is not null)
+            {
+                BeginInvoke(new Action(() => SetStatus(keyProblem)));
+            }
         }
         catch (OperationCanceledException)
         {
             SetStatus("Stopped.");
+        }
+        catch (Exception ex)
+        {
+            // The manual runs' task is discarded, so anything left uncaught here would go unseen.
+            // Queued, so a summary or progress line still waiting cannot overwrite it.
+            Log.Error(ex, "Backup run failed");
+            BeginInvoke(new Action(() => SetStatus("The backup run failed: " + ex.Message)));
         }
         finally
         {
@@ -1286,7 +1307,7 @@ internal sealed class MainForm : Form
                 ChangeReport.Build(device, range.Value.From, range.Value.To, result, DateTime.Now));
             SetStatus("Saved " + dialog.FileName);
         }
-        catch (IOException ex)
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
         {
             MessageBox.Show(this, "The report could not be saved: " + ex.Message, "SwitchKeep",
                 MessageBoxButtons.OK, MessageBoxIcon.Warning);

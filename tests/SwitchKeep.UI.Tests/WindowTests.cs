@@ -50,9 +50,11 @@ public sealed class WindowTests
     [Fact]
     public void EditKeepsThePasswordAndForgetsTheKeyOfANewHost()
     {
-        var device = new DeviceConfig { Name = "sw1", Host = "sw1.example", User = "backup", Vendor = Vendor.ArubaOsSwitch, HostKeySha256 = "key" };
-        Show(() => new DeviceDialog(device, [device]), dialog =>
+        var device = new DeviceConfig { Name = "sw1", Host = "sw1.example", User = "backup", Vendor = Vendor.ArubaOsSwitch, HostKeySha256 = "key", BackupAt = "04:10" };
+        Show(() => new DeviceDialog(device, [device], "02:00"), dialog =>
         {
+            // The default time is only for a device without one of its own.
+            Assert.Equal("04:10", Field<TextBox>(dialog, "_time").Text);
             // The box counts for Cisco only, so an Aruba saves without an enable password.
             Field<CheckBox>(dialog, "_useEnable").Checked = true;
             Field<TextBox>(dialog, "_enable").Text = "en";
@@ -96,6 +98,32 @@ public sealed class WindowTests
             // The run's queued messages are handled first: the summary must come after every progress line.
             Application.DoEvents();
             Assert.Equal("2 device(s): 0 changed, 0 failed.", Field<Label>(form, "_status").Text);
+        });
+    }
+
+    [Fact]
+    public async Task BackUpAllStillSumsUpWhenTheNewHostKeyCannotBeSaved()
+    {
+        Assert.Equal(0, (await FakeDevices.Ssh().AddAsync("core")).Code);
+        // The data folders are made at start, as the program does.
+        Paths.EnsureAll();
+        Show(() => new MainForm(), async form =>
+        {
+            // Root is refused only by an immutable folder: the settings file can't be replaced, the device's folder still takes the backup.
+            FakeDevices.RunCommand("chattr", "+i " + Paths.Root);
+            try
+            {
+                All(form).OfType<Button>().Single(b => b.Text == "Back up all").PerformClick();
+                for (var waited = 0; Field<bool>(form, "_running"); waited += 200)
+                {
+                    Assert.True(waited < 120_000, "The backup did not end.");
+                    await Task.Delay(200);
+                }
+            }
+            finally { FakeDevices.RunCommand("chattr", "-i " + Paths.Root); }
+            Assert.Equal("First", Field<ListView>(form, "_devices").Items[0].SubItems[5].Text);
+            Application.DoEvents();
+            Assert.StartsWith("The new host keys could not be saved:", Field<Label>(form, "_status").Text);
         });
     }
 
