@@ -84,12 +84,7 @@ public sealed class WindowTests
         Assert.Equal(0, (await sw2.AddAsync("sw2")).Code);
         Show(() => new MainForm(), async form =>
         {
-            All(form).OfType<Button>().Single(b => b.Text == "Back up all").PerformClick();
-            for (var waited = 0; Field<bool>(form, "_running"); waited += 200)
-            {
-                Assert.True(waited < 120_000, "The backup did not end.");
-                await Task.Delay(200);
-            }
+            await BackUpAll(form);
             var rows = Field<ListView>(form, "_devices").Items.Cast<ListViewItem>().ToList();
             Assert.Equal(2, rows.Count);
             var row = rows[0].SubItems;
@@ -111,20 +106,23 @@ public sealed class WindowTests
         {
             // Root is refused only by an immutable folder: the settings file can't be replaced, the device's folder still takes the backup.
             FakeDevices.RunCommand("chattr", "+i " + Paths.Root);
-            try
-            {
-                All(form).OfType<Button>().Single(b => b.Text == "Back up all").PerformClick();
-                for (var waited = 0; Field<bool>(form, "_running"); waited += 200)
-                {
-                    Assert.True(waited < 120_000, "The backup did not end.");
-                    await Task.Delay(200);
-                }
-            }
+            try { await BackUpAll(form); }
             finally { FakeDevices.RunCommand("chattr", "-i " + Paths.Root); }
             Assert.Equal("First", Field<ListView>(form, "_devices").Items[0].SubItems[5].Text);
             Application.DoEvents();
             Assert.StartsWith("The new host keys could not be saved:", Field<Label>(form, "_status").Text);
         });
+    }
+
+    /// <summary>Clicks Back up all and waits for the run to end.</summary>
+    private static async Task BackUpAll(MainForm form)
+    {
+        All(form).OfType<Button>().Single(b => b.Text == "Back up all").PerformClick();
+        for (var waited = 0; Field<bool>(form, "_running"); waited += 200)
+        {
+            Assert.True(waited < 120_000, "The backup did not end.");
+            await Task.Delay(200);
+        }
     }
 
     /// <summary>Clicks OK, closing any message box it shows; returns the dialog's result and how many boxes there were.</summary>
