@@ -136,6 +136,18 @@ public static class SettingsStore
     /// </summary>
     public static void SaveMerged(AppSettings mine, ISet<string> knownIds, string? path = null, ISet<string>? clearedKeyIds = null)
     {
+        // Another instance saving at the same moment could read before this one writes and then
+        // overwrite it, so the read and the write happen while this instance holds a lock on a
+        // sibling file. The lock goes with the handle, even when the process dies.
+        path ??= Paths.SettingsFile;
+        Directory.CreateDirectory(Path.GetDirectoryName(path)!);
+        using var gate = new FileStream(path + ".lock", FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.ReadWrite);
+        while (true)
+        {
+            try { gate.Lock(0, 1); break; }
+            // Only a lock held elsewhere (ERROR_LOCK_VIOLATION) is waited out; any other failure ends the save.
+            catch (IOException e) when (e.HResult == unchecked((int)0x80070021)) { Thread.Sleep(50); }
+        }
         // The file is read fresh. If it has a Problem, merging is skipped and this instance's
         // settings are written as they are.
         var disk = LoadChecked(path);
