@@ -200,7 +200,7 @@ internal sealed class DeviceDialog : Form
 
         // Index 0 is "Every day", so a weekday sits one past its DayOfWeek value (Sunday = 0 is
         // index 1).
-        _day.SelectedIndex = Device.BackupDay is { } d2 ? (int)d2 + 1 : 0;
+        _day.SelectedIndex = Device.BackupDay is { } savedDay ? (int)savedDay + 1 : 0;
         // When editing, the saved time is shown, and a passed defaultTime only when there is none;
         // for a new device it is ignored, since an empty box gets the next free slot.
         _time.Text = _existing ? (Device.BackupAt ?? defaultTime ?? "") : (Device.BackupAt ?? "");

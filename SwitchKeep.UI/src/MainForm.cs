@@ -169,7 +169,7 @@ internal sealed class MainForm : Form
         Width = 80,
         AccessibleName = "Number of versions or days to keep",
     };
-    private readonly CheckBox _tray = new() { Text = "Tray message when a device changed or a backup failed", AutoSize = true };
+    private readonly CheckBox _trayAlerts = new() { Text = "Tray message when a device changed or a backup failed", AutoSize = true };
     private readonly TextBox _smtpHost = new() { Width = 260 };
     private readonly TextBox _smtpUser = new() { Width = 260 };
     private readonly TextBox _smtpPass = new() { Width = 260, UseSystemPasswordChar = true };
@@ -178,7 +178,7 @@ internal sealed class MainForm : Form
     private readonly NumericUpDown _smtpPort = new() { Minimum = 1, Maximum = 65535, Value = 587, Width = 80 };
     private readonly CheckBox _smtpSsl = new() { Text = "Use SSL/TLS", AutoSize = true, Checked = true };
 
-    private readonly NotifyIcon _tray_ = new() { Text = "SwitchKeep", Visible = true };
+    private readonly NotifyIcon _trayIcon = new() { Text = "SwitchKeep", Visible = true };
     /// <summary>
     /// 60_000 ms is one minute.
     /// </summary>
@@ -278,7 +278,7 @@ internal sealed class MainForm : Form
                 SetStatus(settingsProblem);
                 if (Program.StartInTray)
                 {
-                    _tray_.ShowBalloonTip(
+                    _trayIcon.ShowBalloonTip(
                         10_000, "SwitchKeep", settingsProblem, ToolTipIcon.Warning);
                 }
                 else
@@ -542,7 +542,7 @@ internal sealed class MainForm : Form
             Font = new Font(Font, FontStyle.Bold),
             Margin = new Padding(0, 14, 0, 0),
         });
-        FullRow(_tray);
+        FullRow(_trayAlerts);
         FullRow(new Label
         {
             Text = "E-mail through YOUR mail server (leave the server empty for no mail):",
@@ -989,7 +989,7 @@ internal sealed class MainForm : Form
         // The balloon appears only when something changed or failed.
         if ((changed > 0 || failed > 0) && _settings.Alerts.TrayAlerts)
         {
-            _tray_.ShowBalloonTip(8000, "SwitchKeep", line,
+            _trayIcon.ShowBalloonTip(8000, "SwitchKeep", line,
                 failed > 0 ? ToolTipIcon.Warning : ToolTipIcon.Info);
         }
         // Called after every paid run with the outcomes. Alerts.SendAsync decides whether any mail
@@ -1367,7 +1367,7 @@ internal sealed class MainForm : Form
         _retentionN.Enabled = retention.Mode != RetentionMode.All;
         _at.Text = _settings.BackupAtLocal;
         _scheduled.Checked = _settings.ScheduledBackups;
-        _tray.Checked = _settings.Alerts.TrayAlerts;
+        _trayAlerts.Checked = _settings.Alerts.TrayAlerts;
         var a = _settings.Alerts;
         _smtpHost.Text = a.SmtpHost;
         // Clamped to 1 to 65535 for the same reason.
@@ -1397,7 +1397,7 @@ internal sealed class MainForm : Form
         // trimmed text is stored.
         _settings.BackupAtLocal = DeviceSchedule.NormalizeTime(_at.Text) ?? _at.Text.Trim();
         _settings.ScheduledBackups = _scheduled.Checked;
-        _settings.Alerts.TrayAlerts = _tray.Checked;
+        _settings.Alerts.TrayAlerts = _trayAlerts.Checked;
         var a = _settings.Alerts;
         a.SmtpHost = _smtpHost.Text.Trim();
         a.SmtpPort = (int)_smtpPort.Value;
@@ -1524,7 +1524,7 @@ internal sealed class MainForm : Form
             _status.Text = license;
         }
         // The tray tooltip is capped at 60 characters.
-        _tray_.Text = Truncate("SwitchKeep - " + _settings.Devices.Count + " device(s)", 60);
+        _trayIcon.Text = Truncate("SwitchKeep - " + _settings.Devices.Count + " device(s)", 60);
     }
 
     /// <summary>
@@ -1556,7 +1556,7 @@ internal sealed class MainForm : Form
 
     private void BuildTray()
     {
-        _tray_.Icon = Icon;
+        _trayIcon.Icon = Icon;
         var menu = new ContextMenuStrip();
         menu.Items.Add("Open SwitchKeep", null, (_, _) => ShowWindow());
         menu.Items.Add("Back up all now", null, (_, _) => _ = BackupAsync(_settings.Devices.ToList()));
@@ -1566,8 +1566,8 @@ internal sealed class MainForm : Form
             _reallyExit = true;
             Close();
         });
-        _tray_.ContextMenuStrip = menu;
-        _tray_.DoubleClick += (_, _) => ShowWindow();
+        _trayIcon.ContextMenuStrip = menu;
+        _trayIcon.DoubleClick += (_, _) => ShowWindow();
     }
 
     private void ShowWindow()
@@ -1586,14 +1586,14 @@ internal sealed class MainForm : Form
         {
             e.Cancel = true;
             Hide();
-            _tray_.ShowBalloonTip(4000, "SwitchKeep is still running",
+            _trayIcon.ShowBalloonTip(4000, "SwitchKeep is still running",
                 "Nightly backups continue. Use the tray icon to open it or exit.", ToolTipIcon.Info);
             return;
         }
         _cts?.Cancel();
         // Hidden before disposal so the icon does not linger in the tray.
-        _tray_.Visible = false;
-        _tray_.Dispose();
+        _trayIcon.Visible = false;
+        _trayIcon.Dispose();
         _schedule.Stop();
     }
 
@@ -1714,7 +1714,7 @@ internal sealed class MainForm : Form
             text.LinkClicked += (_, e) => OpenUrl(e.Link?.LinkData as string);
             row.Controls.Add(text);
 
-            void Action(string label, Action act)
+            void AddChoice(string label, Action act)
             {
                 var b = new Button { Text = label, AutoSize = true };
                 b.Click += (_, _) =>
@@ -1731,10 +1731,10 @@ internal sealed class MainForm : Form
             {
                 if (notice.ReleaseNotesUrl is not null)
                 {
-                    Action("Release notes", () => OpenUrl(notice.ReleaseNotesUrl));
+                    AddChoice("Release notes", () => OpenUrl(notice.ReleaseNotesUrl));
                 }
-                Action("Skip this version", () => _updateModel.SkipVersion(notice));
-                Action("Don't show update messages",
+                AddChoice("Skip this version", () => _updateModel.SkipVersion(notice));
+                AddChoice("Don't show update messages",
                     () => _updateModel.SetMessages(false));
             }
             else
@@ -1759,8 +1759,8 @@ internal sealed class MainForm : Form
                     };
                     row.Controls.Add(add);
                 }
-                Action("Remind me later", _updateModel.ReminderShown);
-                Action("Don't show again", _updateModel.DontShowReminderAgain);
+                AddChoice("Remind me later", _updateModel.ReminderShown);
+                AddChoice("Don't show again", _updateModel.DontShowReminderAgain);
             }
 
             _updates.Controls.Add(row);
