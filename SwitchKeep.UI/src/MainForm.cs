@@ -164,7 +164,7 @@ internal sealed class MainForm : Form
     private readonly NumericUpDown _retentionN = new()
     {
         Minimum = 1,
-        Maximum = 100000,
+        Maximum = RetentionPolicy.MaxValue,
         Value = 30,
         Width = 80,
         AccessibleName = "Number of versions or days to keep",
@@ -1189,7 +1189,7 @@ internal sealed class MainForm : Form
             {
                 continue;
             }
-            for (var j = Math.Max(0, i - 3); j <= Math.Min(lines.Count - 1, i + 3); j++)
+            for (var j = Math.Max(0, i - ConfigDiff.ContextLines); j <= Math.Min(lines.Count - 1, i + ConfigDiff.ContextLines); j++)
             {
                 visible[j] = true;
             }
@@ -1362,7 +1362,7 @@ internal sealed class MainForm : Form
         {
             // Clamped to the control's 1 to 100000 range, because setting Value outside Minimum
             // and Maximum throws ArgumentOutOfRangeException.
-            _retentionN.Value = Math.Clamp(retention.Value, 1, 100000);
+            _retentionN.Value = Math.Clamp(retention.Value, 1, RetentionPolicy.MaxValue);
         }
         _retentionN.Enabled = retention.Mode != RetentionMode.All;
         _at.Text = _settings.BackupAtLocal;
