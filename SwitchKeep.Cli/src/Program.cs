@@ -26,7 +26,7 @@ try
                 bufferSize: 10000, blockWhenFull: false)
         , appName: "SwitchKeep_Cli", appVersion: AutoTicketLogging.CurrentVersion()).CreateLogger();
 }
-catch (Exception ex) when (ex is System.IO.IOException or UnauthorizedAccessException)
+catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
 {
 }
 

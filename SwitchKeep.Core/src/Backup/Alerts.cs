@@ -34,7 +34,7 @@ public static class Alerts
             body.AppendLine($"== {o.Device.DisplayName} ({o.Device.Host}) changed ==");
             body.AppendLine(o.Message);
             if (o.Version?.AuditText is { Length: > 0 })
-                body.AppendLine("Device log: " + SecretMasker.MaskText(o.Version.AuditText!).Replace("\n", " | "));
+                body.AppendLine("Device log: " + SecretMasker.MaskText(o.Version.AuditText).Replace("\n", " | "));
             if (o.Diff is { } d)
                 body.AppendLine().Append(Cap(ConfigDiff.ToUnified(d)));
             body.AppendLine();
@@ -113,10 +113,10 @@ public static class Alerts
         {
             // This also queues the new alert when an older queued mail failed first and the new
             // one was never tried. Comparing bodies prevents a duplicate.
-            if (worthy && pending is not null && pending!.Load().All(p => p.Body != Build(outcomes).Body))
+            if (worthy && pending is not null && pending.Load().All(p => p.Body != Build(outcomes).Body))
             {
                 var (subject, body) = Build(outcomes);
-                pending!.Add(subject, body);
+                pending.Add(subject, body);
             }
             Serilog.Log.Warning(e, "Alert mail could not be sent");
             // Every failure except cancellation ends here as a message, not an exception.

@@ -1,5 +1,7 @@
 using System.Net;
 using System.Text;
+using SwitchKeep.Core.Config;
+using SwitchKeep.Core.Devices;
 
 namespace SwitchKeep.Core.Backup;
 
@@ -18,10 +20,10 @@ public static class ChangeReport
     /// and device-reported fields are read unconditionally.
     /// </summary>
     public static string Build(
-        SwitchKeep.Core.Config.DeviceConfig device,
+        DeviceConfig device,
         VersionInfo from,
         VersionInfo to,
-        SwitchKeep.Core.Devices.DiffResult diff,
+        DiffResult diff,
         DateTime generatedLocal)
     {
         var sb = new StringBuilder();
@@ -36,29 +38,29 @@ public static class ChangeReport
           .Append("</style></head><body>");
 
         sb.Append("<h1>Configuration change: ").Append(E(device.DisplayName)).Append("</h1><table>");
-        Meta("Device", $"{device.DisplayName} ({device.Host}), {SwitchKeep.Core.Devices.VendorProfile.For(device.Vendor).DisplayName}");
+        Meta("Device", $"{device.DisplayName} ({device.Host}), {VendorProfile.For(device.Vendor).DisplayName}");
         Meta("Compared", (from is null ? "(nothing before)" : from.CapturedUtc.ToLocalTime().ToString("g")) + "  ->  " + to.CapturedUtc.ToLocalTime().ToString("g"));
         Meta("Lines", $"{diff.Added} added, {diff.Removed} removed");
         if (to.ChangedBy.Length > 0)
             Meta("Changed by (as reported by the device)", to.ChangedBy + (to.ChangedAtText.Length > 0 ? " at " + to.ChangedAtText : ""));
         if (to.AuditText.Length > 0)
-            Meta("Device log", SwitchKeep.Core.Devices.SecretMasker.MaskText(to.AuditText).Replace("\n", " | "));
+            Meta("Device log", SecretMasker.MaskText(to.AuditText).Replace("\n", " | "));
         Meta("Report created", generatedLocal.ToString("g") + " by SwitchKeep. Passwords, keys and community strings are masked.");
         sb.Append("</table>");
 
         sb.Append("<pre>");
         // masked is indexed with the same i as diff.Lines, so both lists must have the same order
         // and length.
-        var masked = SwitchKeep.Core.Devices.ConfigDiff.MaskedTexts(diff);
+        var masked = ConfigDiff.MaskedTexts(diff);
         for (int i = 0; i < diff.Lines.Count; i++)
         {
             var line = diff.Lines[i];
             // Only changes are listed: the report has no context lines.
-            if (line.Kind == SwitchKeep.Core.Devices.DiffKind.Same) continue;
+            if (line.Kind == DiffKind.Same) continue;
             // Masked first, then HTML-encoded, so a config line containing < or & cannot break the
             // markup.
             var text = E(masked[i]);
-            sb.Append(line.Kind == SwitchKeep.Core.Devices.DiffKind.Added ? "<span class=\"a\">+ " : "<span class=\"r\">- ")
+            sb.Append(line.Kind == DiffKind.Added ? "<span class=\"a\">+ " : "<span class=\"r\">- ")
               .Append(text)
               .Append("</span>\n");
         }

@@ -3,6 +3,7 @@ using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
 using System.Text.RegularExpressions;
+using SwitchKeep.Core.Config;
 
 namespace SwitchKeep.Core.Backup;
 
@@ -322,7 +323,7 @@ public sealed class ConfigStore
         try
         {
             File.WriteAllText(tmp, text, new UTF8Encoding(false));
-            SwitchKeep.Core.Config.AtomicFile.Replace(tmp, path);
+            AtomicFile.Replace(tmp, path);
         }
         finally
         {

@@ -1,4 +1,5 @@
 using SwitchKeep.Core.Config;
+using SwitchKeep.Core.Scheduling;
 
 namespace SwitchKeep.Core.Backup;
 
@@ -6,7 +7,7 @@ namespace SwitchKeep.Core.Backup;
 /// Decides when each device is backed up and spreads identical start times apart.
 /// </summary>
 /// <remarks>
-/// These are pure functions on top of <see cref="SwitchKeep.Core.Scheduling.Schedule"/>,
+/// These are pure functions on top of <see cref="Schedule"/>,
 /// not a background thread, for the same reason the schedule is: the callers check them
 /// from tray start, OnSchedule and the settings dialog.
 /// </remarks>
@@ -20,7 +21,7 @@ public static class DeviceSchedule
     {
         // Anything Schedule.TryParse rejects, and null, gives null. Callers fall back to the next
         // default.
-        if (text is null || !SwitchKeep.Core.Scheduling.Schedule.TryParse(text.Trim(), out var t)) return null;
+        if (text is null || !Schedule.TryParse(text.Trim(), out var t)) return null;
         // Keeps the hour below 24, so the formatted hour is always two digits.
         if (t < TimeSpan.Zero || t >= TimeSpan.FromDays(1)) return null;
         // Seconds are dropped: 7 h 30 min 45 s becomes "07:30".
@@ -61,7 +62,7 @@ public static class DeviceSchedule
 
     /// <summary>True when the device's own schedule says it is due now.</summary>
     public static bool IsDue(AppSettings s, DeviceConfig d, DateTime nowLocal)
-        => SwitchKeep.Core.Scheduling.Schedule.IsDue(nowLocal, EffectiveTime(s, d), LastRun(s, d), d.BackupDay);
+        => Schedule.IsDue(nowLocal, EffectiveTime(s, d), LastRun(s, d), d.BackupDay);
 
     /// <summary>The devices whose own schedule is due.</summary>
     /// <remarks>Ordered by start time first, then by list order.</remarks>
@@ -69,7 +70,7 @@ public static class DeviceSchedule
         => s.Devices
             .Select((d, i) => (d, i))
             .Where(x => IsDue(s, x.d, nowLocal))
-            .OrderBy(x => SwitchKeep.Core.Scheduling.Schedule.TryParse(EffectiveTime(s, x.d), out var t) ? t : TimeSpan.FromHours(2))
+            .OrderBy(x => Schedule.TryParse(EffectiveTime(s, x.d), out var t) ? t : TimeSpan.FromHours(2))
             .ThenBy(x => x.i)
             .Select(x => x.d)
             .ToList();
@@ -94,10 +95,10 @@ public static class DeviceSchedule
         // shows as taken.
         var used = s.Devices.Select(d => EffectiveTime(s, d)).ToHashSet(StringComparer.Ordinal);
         // 24 * 60 / 5 = 288 slots, one full day.
-        for (int slot = 0; slot < (24 * 60) / DeviceSchedule.SlotMinutes; slot++)
+        for (int slot = 0; slot < 24 * 60 / SlotMinutes; slot++)
         {
             // Slot 3 is 02:15. Past midnight t.Hours wraps: slot 276 is 25:00 and gives "01:00".
-            var t = TimeSpan.FromHours(2) + TimeSpan.FromMinutes(slot * DeviceSchedule.SlotMinutes);
+            var t = TimeSpan.FromHours(2) + TimeSpan.FromMinutes(slot * SlotMinutes);
             var hhmm = $"{t.Hours:D2}:{t.Minutes:D2}";
             if (!used.Contains(hhmm)) return hhmm;
         }
@@ -141,7 +142,7 @@ public static class DeviceSchedule
         {
             // At 10:00, a new time of 14:00 marks the run at 14:00 today. A new time of 08:00
             // marks it at 10:00, which is now.
-            d.LastBackupRunLocal = Scheduling.Schedule.TryParse(EffectiveTime(s, d), out var nt)
+            d.LastBackupRunLocal = Schedule.TryParse(EffectiveTime(s, d), out var nt)
                 ? (nowLocal.Date + nt > nowLocal ? nowLocal.Date + nt : nowLocal)
                 : nowLocal;
         }

@@ -19,5 +19,5 @@ public sealed class AlertSettings
     /// then no credentials are sent.
     /// </summary>
     [JsonIgnore]
-    public bool MailConfigured => this.SmtpHost.Length > 0 && this.From.Length > 0 && this.To.Length > 0;
+    public bool MailConfigured => SmtpHost.Length > 0 && From.Length > 0 && To.Length > 0;
 }

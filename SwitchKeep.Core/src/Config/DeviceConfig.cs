@@ -48,7 +48,7 @@ public sealed class DeviceConfig
     /// DeviceNames.Conflict compares this value.
     /// </summary>
     [JsonIgnore]
-    public string DisplayName => string.IsNullOrWhiteSpace(this.Name) ? this.Host : this.Name;
+    public string DisplayName => string.IsNullOrWhiteSpace(Name) ? Host : Name;
 
     /// <summary>
     /// Only Ssh maps to 22. Every other protocol gets 23.

@@ -254,8 +254,7 @@ public sealed class ShellDriver(
         await ch.SendAsync(command + "\r", ct);
         // Completion needs the exact login prompt, so a prompt-like line inside the configuration
         // does not end the read.
-        var raw = Clean(await ReadAsync(ch, b => PromptAt(b, prompt), ct, _commandTimeout, answerPager: true), command, prompt);
-        return raw;
+        return Clean(await ReadAsync(ch, b => PromptAt(b, prompt), ct, _commandTimeout, answerPager: true), command, prompt);
     }
 
     private async Task<string> ReadAsync(IShellChannel ch, Func<string, bool> done, CancellationToken ct, TimeSpan timeout, bool answerPager = false, string initial = "")
