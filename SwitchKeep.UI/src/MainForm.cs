@@ -3,6 +3,7 @@ using System.Diagnostics;
 using System.Diagnostics.CodeAnalysis;
 using System.Drawing;
 using System.Runtime.InteropServices;
+using System.Security.Cryptography;
 using System.Windows.Forms;
 using Serilog;
 using SOLMEVIO.Tools.LicensingUI;
@@ -215,7 +216,7 @@ internal sealed class MainForm : Form
             DevicePlan.Current,
             () => RetentionPolicy.FromSettings(_settings));
         Text = "SwitchKeep (beta) - network device configuration backup";
-        Icon = Icon.ExtractAssociatedIcon(System.Environment.ProcessPath ?? Application.ExecutablePath);
+        Icon = Icon.ExtractAssociatedIcon(Environment.ProcessPath ?? Application.ExecutablePath);
         AutoScaleMode = AutoScaleMode.Dpi;
         ScreenFit.Init(this, new Size(1000, 680), new Size(760, 520), ScreenFit.CursorTarget);
 
@@ -803,7 +804,7 @@ internal sealed class MainForm : Form
                 CredentialStore.Remove(dlg.Device.Id + ":enable");
             }
         }
-        catch (Exception ex) when (ex is System.Security.Cryptography.CryptographicException or IOException or UnauthorizedAccessException)
+        catch (Exception ex) when (ex is CryptographicException or IOException or UnauthorizedAccessException)
         {
             MessageBox.Show(this, "The password could not be saved: " + ex.Message,
                 "SwitchKeep", MessageBoxButtons.OK, MessageBoxIcon.Warning);
@@ -841,7 +842,7 @@ internal sealed class MainForm : Form
             CredentialStore.Remove(device.Id);
             CredentialStore.Remove(device.Id + ":enable");
         }
-        catch (Exception ex) when (ex is IOException or System.Security.Cryptography.CryptographicException)
+        catch (Exception ex) when (ex is IOException or CryptographicException)
         {
         }
         if (purge == DialogResult.Yes)
@@ -1416,7 +1417,7 @@ internal sealed class MainForm : Form
                 _smtpPass.Text = ""; // never leave the secret sitting in the UI
             }
         }
-        catch (Exception ex) when (ex is IOException or System.Security.Cryptography.CryptographicException or UnauthorizedAccessException)
+        catch (Exception ex) when (ex is IOException or CryptographicException or UnauthorizedAccessException)
         {
             MessageBox.Show(this, "The settings could not be saved: " + ex.Message,
                 "SwitchKeep", MessageBoxButtons.OK, MessageBoxIcon.Warning);
