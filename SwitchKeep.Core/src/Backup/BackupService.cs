@@ -124,7 +124,7 @@ public sealed class BackupService
                     outcome.Message += " Older versions were removed (the free edition keeps only the newest).";
             }
             else
-                RetentionExtensions.ApplyRetention(_store, device.Id, retention, now);
+                _store.ApplyRetention(device.Id, retention, now);
 
             // Status is only recorded as success after pruning or retention has finished. An IO
             // error there reports the run as failed even though the version was already saved.
